@@ -45,6 +45,7 @@ namespace VersaPadSysTray
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "About";
             this.Text = "About VersaPad";
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ExampleForm_FormClosing);
             this.ResumeLayout(false);
         }
 
@@ -183,7 +184,7 @@ namespace VersaPadSysTray
 			{
 				using (RegistryKey hklmSubKey = Registry.CurrentUser.OpenSubKey(Constants.VersapadRegKey))
 				{
-					return Convert.ToInt32 ( hklmSubKey.GetValue("Versapad Enable").ToString() );
+					return Convert.ToInt32 ( hklmSubKey.GetValue("VersaPad Enable").ToString() );
 				}
 			}
 			catch (System.Exception e)
