@@ -42,10 +42,9 @@ fi
 
 # the values the installer writes, where they are missing
 "${as_user[@]}" csharp -e '
-  using Microsoft.Win32;
-  var machine = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\TordaVo\VersaPad");
+  var machine = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\TordaVo\VersaPad");
   if (machine.GetValue("HWVersion") == null) machine.SetValue("HWVersion", 3);
-  var user = Registry.CurrentUser.CreateSubKey(@"Software\TordaVo\VersaPad");
+  var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\TordaVo\VersaPad");
   if (user.GetValue("Show systray icon") == null) user.SetValue("Show systray icon", "1");
   if (user.GetValue("VersaPad Enable") == null) user.SetValue("VersaPad Enable", "1");'
 [[ -p $state/IEVP ]] || "${as_user[@]}" mkfifo "$state/IEVP"

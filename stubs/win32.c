@@ -17,6 +17,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 #define DESKTOP_WINDOW ((intptr_t)0x10010)
@@ -200,11 +201,22 @@ int UnregisterHotKey(intptr_t hwnd, int id)
 
 /* ---- kernel32.dll: the VersaPad driver ---- */
 
+/* Mono cannot close a handle that it did not open, so the device keeps one descriptor of the pipe. */
+static int driver = -1;
+
 intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *security,
                     uint32_t disposition, uint32_t flags, void *template)
 {
     const char *pipe = getenv("VERSAPAD_DRIVER_PIPE");
-    int fd = (strcmp(name, "\\\\.\\IEVP") == 0 && pipe) ? open(pipe, O_RDWR) : -1;
+    struct stat named, opened;
+    int present = strcmp(name, "\\\\.\\IEVP") == 0 && pipe && stat(pipe, &named) == 0;
+    if (driver >= 0 && (!present || fstat(driver, &opened) != 0 || opened.st_ino != named.st_ino)) {
+        close(driver);
+        driver = -1;
+    }
+    if (present && driver < 0)
+        driver = open(pipe, O_RDWR);
+    int fd = present ? driver : -1;
     record("CreateFile %s -> %d", name, fd);
     return fd;
 }

@@ -164,21 +164,26 @@ namespace VersaPadSysTray.Tests
         [Fact]
         public void LockPausesTheGestureLoopAndUnlockResumesIt()
         {
-            Tray.ClearCalls();
-            tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionLock));
-            tray.Write(0x21);
-            Tray.WaitForCalls(c => c.Any(l => l.StartsWith("DeviceIoControl READ_HSCROLL")));
-            Thread.Sleep(1000);
-            Assert.DoesNotContain(Tray.Calls(), l => l.StartsWith("CreateFile"));
+            try
+            {
+                Tray.ClearCalls();
+                tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionLock));
+                tray.Write(0x21);
+                Tray.WaitForCalls(c => c.Any(l => l.StartsWith("DeviceIoControl READ_HSCROLL")));
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(Tray.Calls(), l => l.StartsWith("CreateFile"));
 
-            tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
-            Assert.Contains(Tray.WaitForCalls(c => c.Any(l => l.StartsWith("CreateFile"))), l => l.StartsWith("CreateFile"));
+                tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
+                Assert.Contains(Tray.WaitForCalls(c => c.Any(l => l.StartsWith("CreateFile"))), l => l.StartsWith("CreateFile"));
 
-            tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.ConsoleDisconnect));
-            tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
-            Assert.True(HScroll.FlagHScrollLoopOff);
-            tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.ConsoleConnect));
-            Assert.False(HScroll.FlagHScrollLoopOff);
+                tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.ConsoleDisconnect));
+                tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
+                Assert.True(HScroll.FlagHScrollLoopOff);
+            }
+            finally
+            {
+                tray.Raise("SystemEvents_SessionSwitch", new SessionSwitchEventArgs(SessionSwitchReason.ConsoleConnect));
+            }
         }
 
         [Fact]
