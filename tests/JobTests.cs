@@ -43,18 +43,21 @@ namespace VersaPadSysTray.Tests
             Assert.Equal(Tray.Colour(Resources.IE_logo_SIX_DOTS), Tray.Colour(SysTrayApplicationContext.notifyIcon.Icon));
             try
             {
-                Tray.SetUser("Show systray icon", "0");
-                Tray.SetUser("VersaPad Enable", "0");
-                SysTrayApplicationContext.SetIconVisibility();
+                SetIconSettings("0", "0");
                 Assert.False(SysTrayApplicationContext.notifyIcon.Visible);
                 Assert.Equal(Tray.Colour(Resources.Disabled_Touchpad_Icon_48x48), Tray.Colour(SysTrayApplicationContext.notifyIcon.Icon));
             }
             finally
             {
-                Tray.SetUser("Show systray icon", "1");
-                Tray.SetUser("VersaPad Enable", "1");
-                SysTrayApplicationContext.SetIconVisibility();
+                SetIconSettings("1", "1");
             }
+        }
+
+        static void SetIconSettings(string show, string enable)
+        {
+            Tray.SetUser("Show systray icon", show);
+            Tray.SetUser("VersaPad Enable", enable);
+            SysTrayApplicationContext.SetIconVisibility();
         }
 
         [Fact]
