@@ -3,7 +3,8 @@
  * (the device \\.\IEVP), so that the tray program runs under Mono off Windows.
  *
  * Each call is recorded as one line in the file $VERSAPAD_STUB_LOG (stderr when unset).
- * The desktop holds one top-level window, which has the focus and no scroll bar nor child.
+ * The desktop holds one top-level window, which has the focus and no child; it has a horizontal
+ * scroll bar while $VERSAPAD_SCROLL_BAR is set.
  * The driver is the named pipe $VERSAPAD_DRIVER_PIPE: FUNCTION_READ_HSCROLL returns the
  * gesture bytes written into it; FUNCTION_SEND_HARDWARE records the setting sent.
  * A hotkey is a key grab on the X display; pressing it posts WM_HOTKEY to the window.
@@ -99,10 +100,23 @@ int GetClassName(intptr_t hwnd, char *name, int size)
     return strlen(name);
 }
 
-int GetScrollInfo(intptr_t hwnd, int bar, void *info)
+typedef struct { uint32_t cbSize, mask; int32_t min, max; uint32_t page; int32_t pos, trackPos; } SCROLLINFO;
+
+static int thumb;
+
+int GetScrollInfo(intptr_t hwnd, int bar, SCROLLINFO *info)
 {
     record("GetScrollInfo hwnd=0x%lX bar=%d", (long)hwnd, bar);
-    return 0;
+    if (hwnd != FOCUS_WINDOW || bar != 0 || !getenv("VERSAPAD_SCROLL_BAR")) return 0;
+    info->pos = info->trackPos = thumb;
+    return 1;
+}
+
+int SetScrollInfo(intptr_t hwnd, int bar, const SCROLLINFO *info, int redraw)
+{
+    record("SetScrollInfo hwnd=0x%lX bar=%d pos=%d", (long)hwnd, bar, info->pos);
+    thumb = info->pos;
+    return thumb;
 }
 
 int EnumChildWindows(intptr_t parent, void *callback, int lParam)
