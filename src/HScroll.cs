@@ -89,7 +89,7 @@ namespace VersaPadSysTray
         }
         private static void DoSwipe(sbyte i) {
             m_logger.Debug(" DoSwipe recieved : ", i);
-            if ( !(System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2) ) {
+            if ( !(System.Environment.OSVersion.Version >= new Version(6, 2)) ) {
                 m_logger.Debug(" DoSwipe OS version mismatch ");
                 return;
             }
@@ -168,11 +168,11 @@ namespace VersaPadSysTray
             if (System.Environment.OSVersion.Version.Major > 5) {
                 m_logger.Debug("Success in GetScrollInfo returned : {0} \n" , Success);
                 si.fMask = 0x0004; // SIF_POS
-                si.nPos = si.nTrackPos + ((i/2) * 10);
+                si.nPos = si.nTrackPos + (Math.Sign(dwScrollDelta) * 10);
 
                 if (si.nPos < 0) {
-                    //Navigate is backwards only if i is < -1. Flow will not come here
-                    //than mean NavigateBack, Seek 0 from where SendMessage should work
+                    //A step left from near the start goes below 0:
+                    //Seek 0 from where SendMessage should work
                     si.nPos = 0;
                 }
 
@@ -222,7 +222,7 @@ namespace VersaPadSysTray
             bool Success = false;
             int RetVal = 0;
             StringBuilder tmp = new StringBuilder(256);
-            if (IntPtr.Zero != CachedWindowToScroll) {
+            if (IntPtr.Zero != CachedParentWindow) {
                 Success = VersaPadSysTray.DLLImports.PostMessage(CachedParentWindow, VersaPadSysTray.DLLImports.WM_HSCROLL,
                                         (IntPtr)(0xFFFF & wScrollNotify),
                                         CachedScrollWindow);
@@ -385,6 +385,7 @@ namespace VersaPadSysTray
                         m_logger.Debug("DriverCommunicator.SendIoctl returned 0");
                     }
                     else { 
+                        RetryCount = 0;
                         for (j = 0; j <  cbOutput; j++) {
                             i = (sbyte) barrOutput[j];
                             m_logger.Debug("barrOutput[j] {0} i {1}", barrOutput[j], i);

@@ -26,6 +26,16 @@ namespace VersaPadSysTray.Tests
             return new[] { $"SendMessage hwnd=0x20020 msg=0x114 wParam=0x{sbLine:X} lParam=0x0", "SendMessage hwnd=0x20020 msg=0x114 wParam=0x8 lParam=0x0" };
         }
 
+        static string[] Thumb(int pos)
+        {
+            return new[] { "GetScrollInfo hwnd=0x20020 bar=0", $"SendMessage hwnd=0x20020 msg=0x114 wParam=0x{pos << 16 | 5:X} lParam=0x0" };
+        }
+
+        static void ForgetTheScrolledWindow()
+        {
+            typeof(HScroll).GetField("CachedWindowToScroll", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, IntPtr.Zero);
+        }
+
         static string[] Zoom(int mouseData)
         {
             return new[] { "SendInput keyboard vk=0x11 down", $"SendInput mouse flags=0x800 mouseData={mouseData}", "SendInput keyboard vk=0x11 up" };
@@ -63,19 +73,29 @@ namespace VersaPadSysTray.Tests
         [Fact]
         public void ClickOnTheIconStartsTheControlPanel()
         {
+            tray.Raise("notifyIcon_MouseClick", new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0));
+            // a double click comes as a click and then a double click
             tray.Raise("notifyIcon_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
-            using (Process search = Process.Start("xdotool", "search --sync --name \"^VersaPad Control Panel$\" windowkill"))
-            {
-                bool found = search.WaitForExit(30000);
-                if (!found) search.Kill();
-                Assert.True(found && search.ExitCode == 0, "the control panel's window did not open");
-            }
+            tray.Raise("notifyIcon_DoubleClick", EventArgs.Empty);
+            string[] windows = ControlPanelWindows();
+            foreach (string window in windows)
+                Process.Start("xdotool", "windowkill " + window).WaitForExit();
+            Assert.Single(windows);
+        }
+
+        static string[] ControlPanelWindows()
+        {
+            ProcessStartInfo search = new ProcessStartInfo("xdotool", "search --name \"^VersaPad Control Panel$\"") { RedirectStandardOutput = true, UseShellExecute = false };
+            for (int i = 0; i < 300 && Process.Start(search).StandardOutput.ReadToEnd().Length == 0; i++)
+                Thread.Sleep(100);
+            Thread.Sleep(2000); // time for a second one to open
+            return Process.Start(search).StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         [Fact]
         public void GestureBytesBecomeScrollZoomAndSwipeInputsByHWVersion()
         {
-            typeof(HScroll).GetField("CachedWindowToScroll", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, IntPtr.Zero);
+            ForgetTheScrolledWindow();
             string[] firstTries = { "SendMessage hwnd=0x20020 msg=0x20E wParam=0x780000 lParam=0x0", "GetScrollInfo hwnd=0x20020 bar=0", "EnumChildWindows hwnd=0x20020 lParam=1" };
             Assert.Equal(firstTries.Concat(Scroll(1)).Concat(Scroll(1)).Concat(Scroll(1)), tray.Gesture(0x22));
             Assert.Equal(Scroll(0).Concat(Scroll(0)).Concat(Scroll(0)), tray.Gesture(0xDE));
@@ -94,6 +114,19 @@ namespace VersaPadSysTray.Tests
             {
                 SysTrayApplicationContext.HWVersion = 3;
             }
+
+            // a window with a scroll bar moves its thumb a step each way, and scrolls on when the bar is gone
+            ForgetTheScrolledWindow();
+            try
+            {
+                Environment.SetEnvironmentVariable("VERSAPAD_SCROLL_BAR", "1");
+                Assert.Equal(firstTries.Take(1).Concat(Thumb(10)).Concat(Thumb(20)).Concat(Thumb(10)), tray.Gesture(0x21, 0xE0));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("VERSAPAD_SCROLL_BAR", null);
+            }
+            Assert.Equal(firstTries.Skip(1).Concat(Scroll(1)), tray.Gesture(0x20));
         }
 
         [Fact]

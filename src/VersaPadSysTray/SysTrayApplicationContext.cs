@@ -291,14 +291,19 @@ namespace VersaPadSysTray
             Application.Exit();
         }
 
+        private Process controlPanel;
+
         private void notifyIcon_MouseClick(Object sender, EventArgs e)
         {
-            Process.Start(Application.StartupPath + "\\ControlPanelDLL\\x86\\ControlPanelApplication.exe");
+            if (MouseButtons.Left == ((MouseEventArgs)e).Button)
+                controlPanel = Process.Start(Application.StartupPath + "\\ControlPanelDLL\\x86\\ControlPanelApplication.exe");
         }
 
         private void notifyIcon_DoubleClick(Object sender, EventArgs e)
         {
-            Process.Start(Application.StartupPath + "\\ControlPanelDLL\\x86\\ControlPanelApplication.exe");
+            //the double click's first click has started it already
+            if (null == controlPanel || controlPanel.HasExited)
+                Process.Start(Application.StartupPath + "\\ControlPanelDLL\\x86\\ControlPanelApplication.exe");
         }
 
     }//end - class SysTrayApplicationContext
