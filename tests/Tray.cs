@@ -39,7 +39,7 @@ namespace VersaPadSysTray.Tests
             // without its driver the gesture loop ends after its retries
             File.Delete(DriverPipe);
             Write(0);
-            ((Thread)typeof(HScroll).GetField("T1", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Join();
+            ((Thread)typeof(HScroll).GetField("HScrollLoopThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Join();
             driver.Dispose();
         }
 

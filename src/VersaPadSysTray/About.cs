@@ -45,7 +45,7 @@ namespace VersaPadSysTray
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "About";
             this.Text = "About VersaPad";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ExampleForm_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.About_FormClosing);
             this.ResumeLayout(false);
         }
 
@@ -182,9 +182,9 @@ namespace VersaPadSysTray
 		{
 			try
 			{
-				using (RegistryKey hklmSubKey = Registry.CurrentUser.OpenSubKey(Constants.VersapadRegKey))
+				using (RegistryKey hkcuSubKey = Registry.CurrentUser.OpenSubKey(Constants.VersapadRegKey))
 				{
-					return Convert.ToInt32 ( hklmSubKey.GetValue("VersaPad Enable").ToString() );
+					return Convert.ToInt32 ( hkcuSubKey.GetValue("VersaPad Enable").ToString() );
 				}
 			}
 			catch (System.Exception e)
@@ -195,7 +195,7 @@ namespace VersaPadSysTray
 			}
 		}
 
-        private void ExampleForm_FormClosing ( object sender, System.Windows.Forms.FormClosingEventArgs e )
+        private void About_FormClosing ( object sender, System.Windows.Forms.FormClosingEventArgs e )
         {
             WindowsIdentity UserID = WindowsIdentity.GetCurrent();
             bool bHotkeyDeRegisteredSuccessfully = false;

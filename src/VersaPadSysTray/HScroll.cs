@@ -14,7 +14,7 @@ namespace VersaPadSysTray
     {
         private static ILogger m_logger              = new Logger(typeof(VersaPadSysTray.HScroll));
         private static int CachedAlgoStep            = 0;
-        private static Thread T1                     = null;
+        private static Thread HScrollLoopThread      = null;
         private static IntPtr CachedWindowToScroll   = IntPtr.Zero;
         private static IntPtr WindowToScroll         = IntPtr.Zero;
         private static IntPtr CachedScrollWindow     = IntPtr.Zero;
@@ -29,8 +29,8 @@ namespace VersaPadSysTray
         public static object m_HScrollLoopSyncObject = new object();
 
         public static void Init() {
-            T1 = new Thread(ThreadFunc);
-            T1.Start();
+            HScrollLoopThread = new Thread(ThreadFunc);
+            HScrollLoopThread.Start();
         }
         public static void ThreadFunc() {
             m_logger.Debug(" =-=-=-=-=-=- ThreadFunc started");            GetScrollByte();
@@ -119,7 +119,7 @@ namespace VersaPadSysTray
             }
         }
 
-        private static unsafe int TryHWHeelMsg() {
+        private static unsafe int TryHWheelMsg() {
             int Success = 0;
             Success = VersaPadSysTray.DLLImports.SendMessage(WindowToScroll, VersaPadSysTray.DLLImports.WM_MOUSEHWHEEL,
                             new IntPtr((dwScrollDelta & 0xFFFF) << 16), IntPtr.Zero);
@@ -440,7 +440,7 @@ namespace VersaPadSysTray
             m_logger.Debug("wScrollNotify is {0} dwScrollDelta is {1}",
                 wScrollNotify, dwScrollDelta);
 
-            WindowToScroll = UnmanageAPI.GetFocusWindow();
+            WindowToScroll = UnmanagedAPI.GetFocusWindow();
             if (IntPtr.Zero == WindowToScroll) {
                 m_logger.Debug("Focus window not available, cannot scroll\n");
                 return;
@@ -465,7 +465,7 @@ namespace VersaPadSysTray
                     goto case 1;
                 case 1:
                     m_logger.Debug("in step 1 \n");
-                    Success = TryHWHeelMsg();
+                    Success = TryHWheelMsg();
                     if (0 == Success) {
                         m_logger.Debug("Scroll Done\n");
                         CachedWindowToScroll  = WindowToScroll;

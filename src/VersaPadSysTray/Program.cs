@@ -16,7 +16,7 @@ namespace VersaPadSysTray
         [STAThread]
         static void Main()
         {
-            Mutex intanceCountMutex = null;
+            Mutex instanceCountMutex = null;
             try
             {
                 Application.EnableVisualStyles();
@@ -39,8 +39,8 @@ namespace VersaPadSysTray
                 string mutexName = activeUser.UserName.Replace('\\', '.');
                 try
                 {
-                    intanceCountMutex = new Mutex(false, mutexName);
-                    if (!intanceCountMutex.WaitOne(0, false))
+                    instanceCountMutex = new Mutex(false, mutexName);
+                    if (!instanceCountMutex.WaitOne(0, false))
                     {
                         return;
                     }
@@ -56,7 +56,7 @@ namespace VersaPadSysTray
 
                 try
                 {
-                    intanceCountMutex.ReleaseMutex();
+                    instanceCountMutex.ReleaseMutex();
                 }
                 catch (Exception)
                 {

@@ -33,13 +33,13 @@ namespace VersaPadSysTray
 
             try
             {
-                using (RegistryKey hklm = Registry.CurrentUser.OpenSubKey(RegistryKey, false))
+                using (RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(RegistryKey, false))
                 {
                     string sRegValueData;
 
-                    if (null != hklm)
+                    if (null != hkcu)
                     {
-                        sRegValueData = (string)hklm.GetValue("Show systray icon", "");
+                        sRegValueData = (string)hkcu.GetValue("Show systray icon", "");
                         if (0 == sRegValueData.CompareTo("0"))
                         {
                             notifyIcon.Visible = false;
@@ -49,7 +49,7 @@ namespace VersaPadSysTray
                             notifyIcon.Visible = true;
                         }
 
-                        sRegValueData = (string)hklm.GetValue("VersaPad Enable", "");
+                        sRegValueData = (string)hkcu.GetValue("VersaPad Enable", "");
                         if (0 == sRegValueData.CompareTo("0"))
                         {
                             notifyIcon.Icon = Resources.Disabled_Touchpad_Icon_48x48;

@@ -5,7 +5,7 @@ using System.Diagnostics;
 
 namespace VersaPadSysTray
 {
-    internal class UnmanageAPI
+    internal class UnmanagedAPI
     {
         private const int NO_ERROR = 0;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;

@@ -45,8 +45,8 @@ namespace VersaPadSysTray.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("Disabled_Touchpad_Icon_48x48", resourceCulture);
-                return (System.Drawing.Icon)obj2;
+                object obj = ResourceManager.GetObject("Disabled_Touchpad_Icon_48x48", resourceCulture);
+                return (System.Drawing.Icon)obj;
             }
         }
 
@@ -54,8 +54,8 @@ namespace VersaPadSysTray.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("IE_logo_SIX_DOTS", resourceCulture);
-                return (System.Drawing.Icon)obj2;
+                object obj = ResourceManager.GetObject("IE_logo_SIX_DOTS", resourceCulture);
+                return (System.Drawing.Icon)obj;
             }
         }
     }
