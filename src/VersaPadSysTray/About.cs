@@ -80,7 +80,7 @@ namespace VersaPadSysTray
 				if( 0 == vpEnableDisableHotKey)
 				{
 					nVirtKey = (int)Keys.V;
-					nModifier = 7; //Alt + Control + Shift
+					nModifier = (int)(KeyModifier.Alt | KeyModifier.Control | KeyModifier.Shift);
 				}
 
 	        	bHotkeyRegisteredSuccessfully = DLLImports.RegisterHotKey(this.Handle, id, nModifier, nVirtKey); 
@@ -113,7 +113,7 @@ namespace VersaPadSysTray
             
             switch (m.Msg)
             {
-                case 0x0312: // WM_HOTKEY
+                case Constant.WM_HOTKEY:
                     {
 						System.Windows.Forms.Keys virtualKeyCode = (Keys)(((int)m.LParam >> 16) & 0xFFFF);
 						KeyModifier mod = (KeyModifier)((int)m.LParam & 0xFFFF);
@@ -139,13 +139,12 @@ namespace VersaPadSysTray
 					}
                     break;
 
-                // Same value as WM_TOGGLE_ICON
-                case (0x8001):
+                case Constants.WM_TOGGLE_ICON:
 					m_logger.Debug("in Constant.WM_TOGGLE_ICON m.WParam.ToInt32() : ", m.WParam.ToInt32());
                     SysTrayApplicationContext.notifyIcon.Visible = ((0 != m.WParam.ToInt32())? true : false);
                     break;
 
-                case (0x8002):
+                case Constant.WM_VPAD_ENABLE:
 					int bEnableDisable = m.WParam.ToInt32();
 					m_logger.Debug("in Constant.WM_TOGGLE_ICON m.WParam.ToInt32() : ", bEnableDisable);
 					

@@ -30,7 +30,7 @@ namespace VersaPadSysTray
             {
                 //----Create the control code for sending the hardware configuration----
                 int ioctlCode = GetIoctlCode(Constant.DEVICETYPE_IEVPIO_TYPE, 
-                                                       Constant.FUNCTION_SEND_HARDWARE, 0, Constant.FILE_ANY_ACCESS );
+                                                       Constant.FUNCTION_SEND_HARDWARE, (int)EMethod.Buffered, Constant.FILE_ANY_ACCESS );
                
 
                 // there is no data to pass out, but driver and kernel are expecting buffers to be..so we will send those

@@ -72,7 +72,7 @@ namespace VersaPadSysTray
             }
         }
         public static void SendMouseWheel(bool Forward, int Ticks) {
-            SendMouseCmd(0, 0, (uint)(120 * Ticks * (Forward ? 1 : -1)), 0x0800);               
+            SendMouseCmd(0, 0, (uint)(DLLImports.WHEEL_DELTA * Ticks * (Forward ? 1 : -1)), 0x0800);               
         }
         public static void SendMouseCmd(int in_X, int in_Y, uint in_MouseData, uint in_Flags)
         {
@@ -96,19 +96,19 @@ namespace VersaPadSysTray
 
             switch(i)
             {
-                case 0x60:
+                case Constant.TOP_SWIPE:
                     SendKeyDown(0x5B);  // left Windows key
                     SendKeyDown(0x5A);  // ASCII Z
                     SendKeyUp(0x5A); // ASCII Z
                     SendKeyUp(0x5B);  // left Windows key
                     break;
-                case 0x61:
+                case Constant.RIGHT_SWIPE:
                     SendKeyDown(0x5B);  // left Windows key
                     SendKeyDown(0x43);  // ASCII C
                     SendKeyUp(0x43); // ASCII C
                     SendKeyUp(0x5B);  // left Windows key
                     break;
-                case 0x62:
+                case Constant.LEFT_SWIPE:
                     Process.Start("shell:::{3080f90E-D7AD-11D9-BD98-0000947B0257}");
                     Thread.Sleep(100); // Need a small delay prompt to come up
                     SendKeyDown(0x0D);  // Enter
@@ -297,7 +297,7 @@ namespace VersaPadSysTray
             }
 
             m_logger.Debug("Success in GetWindowInfo returned : {0} style : {1} \n", Success, Info.dwStyle.ToString("X"));       
-            if (0 == (0xFFFF & (ushort)Info.dwStyle)) {
+            if (0 == (0xFFFF & Info.dwStyle)) {
                 m_logger.Debug(" class contains SBS_HORZ \n");
 
                 parentHandle = VersaPadSysTray.DLLImports.GetAncestor(hwnd, (uint)(GetAncestor_Flags.GetParent));
@@ -347,11 +347,11 @@ namespace VersaPadSysTray
         private static unsafe void GetScrollByte() {
             GCHandle Handle = new GCHandle ();
             try {
-                var ioctlCode = DriverCommunicator.GetIoctlCode(40001, 2308, (int)EMethod.Buffered, 0);
-                byte[] barrOutput = new byte[256];
+                var ioctlCode = DriverCommunicator.GetIoctlCode(Constant.DEVICETYPE_IEVPIO_TYPE, Constant.FUNCTION_READ_HSCROLL, (int)EMethod.Buffered, Constant.FILE_ANY_ACCESS);
+                byte[] barrOutput = new byte[Constant.HScrollOutputBuffSize];
                 Handle = GCHandle.Alloc(barrOutput, GCHandleType.Pinned);
 
-                int cbOutput = 256;
+                int cbOutput = Constant.HScrollOutputBuffSize;
 
                 IntPtr pOutput = Handle.AddrOfPinnedObject();
                 bool isInteractiveAccessGranted = false;
@@ -378,7 +378,7 @@ namespace VersaPadSysTray
                         }
                     }
 
-                    cbOutput = 256;
+                    cbOutput = Constant.HScrollOutputBuffSize;
                     bool retVal = DriverCommunicator.SendIoctl(ioctlCode, IntPtr.Zero, 0, ref pOutput, ref cbOutput);
                     if (!retVal) {
                         RetryCount++;
@@ -399,15 +399,15 @@ namespace VersaPadSysTray
                                     int absi = Math.Abs(i);
                                     m_logger.Debug("Absi: ", absi);
 
-                                    if ((32 <= absi) && (63 >= absi)) {
-                                        for (var k = absi - 32; k >= 0; k--) { 
+                                    if ((Constant.HSCROLL_START <= absi) && (Constant.HSCROLL_END >= absi)) {
+                                        for (var k = absi - Constant.HSCROLL_START; k >= 0; k--) { 
                                             HScroll.DoHScroll((sbyte)(i / absi));
                                         }
-                                    } else if ((64 <= absi) && (95 >= absi)) {
-                                        for (var k = absi - 64; k >= 0; k--) { 
+                                    } else if ((Constant.ZOOM_START <= absi) && (Constant.ZOOM_END >= absi)) {
+                                        for (var k = absi - Constant.ZOOM_START; k >= 0; k--) { 
                                             HScroll.DoZoom((sbyte)(i / absi));
                                         }
-                                    } else if ((96 <= absi) && (98 >= absi)) {
+                                    } else if ((Constant.TOP_SWIPE <= absi) && (Constant.LEFT_SWIPE >= absi)) {
                                         HScroll.DoSwipe(i);
                                     }
                                     break;

@@ -92,7 +92,7 @@ namespace VersaPadSysTray
                 m_logger.Debug("Notify driver of Rotation event"); 
                  
                 int ioctlCode = DriverCommunicator.GetIoctlCode(Constant.DEVICETYPE_IEVPIO_TYPE,
-                                                                     Constant.FUNCTION_SEND_HARDWARE,0,0);
+                                                                     Constant.FUNCTION_SEND_HARDWARE, (int)EMethod.Buffered, Constant.FILE_ANY_ACCESS);
 
     
                 // there is no data to pass out, but driver and kernel are expecting buffers to be..so we will send those
