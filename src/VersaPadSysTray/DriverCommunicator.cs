@@ -84,7 +84,7 @@ namespace VersaPadSysTray
                                                                (IntPtr)0);
                 
                 // Ensure the driver opened ok or not.
-                if (hDevice.DangerousGetHandle() == (IntPtr)0 || (int)(IntPtr)hDevice.DangerousGetHandle() < 0)
+                if (hDevice.DangerousGetHandle() == (IntPtr)0 || (int)hDevice.DangerousGetHandle() < 0)
                 {
                     int error = Marshal.GetLastWin32Error();
                     m_logger.Error("Error Opening device", error); 
